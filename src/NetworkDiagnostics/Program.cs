@@ -62,7 +62,7 @@ namespace TorroVik
 
         static async Task PingTest(StreamWriter writer)
         {
-            string ipAddress = "203.0.113.10";
+            string ipAddress = Environment.GetEnvironmentVariable("TORROVIK_PING_ADDRESS") ?? "203.0.113.10";
             Ping pingSender = new Ping();
             int timeout = 1000;
             int pingCount = 30;
@@ -89,7 +89,7 @@ namespace TorroVik
 
         static async Task TracerouteTest(StreamWriter writer)
         {
-            string ipAddress = "203.0.113.10";
+            string ipAddress = Environment.GetEnvironmentVariable("TORROVIK_PING_ADDRESS") ?? "203.0.113.10";
 
             writer.WriteLine("Traceroute Test");
             writer.WriteLine("Traceroute Address: " + ipAddress);
@@ -137,8 +137,8 @@ namespace TorroVik
         {
             writer.WriteLine("DNS Test");
 
-            await PingTestForDns("ss.support-server.example", writer);
-            await PingTestForDns("google.com", writer);
+            await PingTestForDns(Environment.GetEnvironmentVariable("TORROVIK_SUPPORT_HOST") ?? "ss.support-server.example", writer);
+            await PingTestForDns(Environment.GetEnvironmentVariable("TORROVIK_PUBLIC_HOST") ?? "google.com", writer);
 
             writer.WriteLine();
         }
@@ -310,7 +310,7 @@ namespace TorroVik
         {
             using (var client = new HttpClient())
             {
-                return (await client.GetStringAsync("http://api.ipify.org")).Trim();
+                return (await client.GetStringAsync(Environment.GetEnvironmentVariable("TORROVIK_WAN_IP_URL") ?? "http://api.ipify.org")).Trim();
             }
         }
 

@@ -179,7 +179,17 @@ namespace TorroVik
             foreach (string localIp in localIPs)
             {
                 writer.WriteLine("Checking for DHCP servers on: " + localIp);
-                List<string> dhcpServers = await DiscoverDhcpServers(localIp);
+                List<string> dhcpServers;
+                try
+                {
+                    dhcpServers = await DiscoverDhcpServers(localIp);
+                }
+                catch (SocketException ex)
+                {
+                    writer.WriteLine("DHCP check on " + localIp + " failed: " + ex.Message);
+                    writer.WriteLine();
+                    continue;
+                }
 
                 if (dhcpServers.Count > 1)
                 {
@@ -310,7 +320,14 @@ namespace TorroVik
         {
             using (var client = new HttpClient())
             {
-                return (await client.GetStringAsync(Environment.GetEnvironmentVariable("TORROVIK_WAN_IP_URL") ?? "http://api.ipify.org")).Trim();
+                try
+                {
+                    return (await client.GetStringAsync(Environment.GetEnvironmentVariable("TORROVIK_WAN_IP_URL") ?? "http://api.ipify.org")).Trim();
+                }
+                catch (Exception ex)
+                {
+                    return "Error - " + ex.Message;
+                }
             }
         }
 

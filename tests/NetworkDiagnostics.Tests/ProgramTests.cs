@@ -134,12 +134,18 @@ namespace TorroVik.Tests
         }
 
         [Fact]
-        public void UnresolvableNamesAreReportedAsErrorsAndTheReportStaysComplete()
+        public void UnreachableNamesServicesAndPortsAreReportedAsErrorsAndTheReportStaysComplete()
         {
-            Run failing = new Run("TORROVIK_PING_ADDRESS", "no-such-host.invalid",
-                "TORROVIK_SUPPORT_HOST", "no-such-host.invalid");
+            Run failing;
+            using (new UdpClient(new IPEndPoint(IPAddress.Any, 68)))
+            {
+                failing = new Run("TORROVIK_PING_ADDRESS", "no-such-host.invalid",
+                    "TORROVIK_SUPPORT_HOST", "no-such-host.invalid", "TORROVIK_WAN_IP_URL", "http://127.0.0.1:1/");
+            }
             Assert.Equal(30, Lines(failing.Report, @"^Ping \d+: Error - "));
             Assert.Contains("DNS Test for no-such-host.invalid failed", failing.Report);
+            Assert.Matches(@"WAN IP: Error - \S", failing.Report);
+            Assert.Matches(@"DHCP check on \S+ failed: \S", failing.Report);
             AssertComplete(failing);
         }
     }

@@ -276,7 +276,7 @@ namespace TorroVik
             message[27] = 0;
             // Client Hardware Address
             message[28] = 0;
-            message[29] = 12;
+            message[29] = 0x0C;
             message[30] = 0x29;
             message[31] = 0x44;
             message[32] = 0x55;
